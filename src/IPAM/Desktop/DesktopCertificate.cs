@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace IPAM.Desktop
+{
+internal static class DesktopCertificate
+{
+    private const string BundledCaBase64 = "MIIFdDCCA1ygAwIBAgIUR0TEKA4iNM6HPz5cPKvhs/exdPMwDQYJKoZIhvcNAQELBQAwQDEeMBwGA1UECgwVSVBBTSBJbnRlcm5hbCBOZXR3b3JrMR4wHAYDVQQDDBVJUEFNIEludGVybmFsIFJvb3QgQ0EwHhcNMjYxMTExMDYzOTU5WhcNMzYxMTA4MDYzOTU5WjBAMR4wHAYDVQQKDBVJUEFNIEludGVybmFsIE5ldHdvcmsxHjAcBgNVBAMMFUlQQU0gSW50ZXJuYWwgUm9vdCBDQTCCAiIwDQYJKoZIhvcNAQEBBQADggIPADCCAgoCggIBAIx+/8ejSd3Vp7J/DAwGSYOIOgx1nEIofH105WyOWMyEbXsM27sbZbfkgk3ms/TO0TET4uBT09u8yneb0jkbwMKgZ0tgZPTx6ty543dHObBZWmvZAf6/JFbvDzzmSuMuUGqgnUmzEQhzSX9WdPblazx/IRYaJtoLSFccAlefwkDrYQAh5z/QNiOem/YriKtLhvBSg0q89Gzj0oqx+b+1ldm32pOAlvVNGucQqukEgbZolt5VYvDfQK1urjiiTphwBCzgjB2roOvi7m6SaGrSaBL46SiTZceEKyvfHfJlug54rsnpQD8Vu7K/ZP0YUI2+aRQMZUKcxgxoYRdryjZSy5tIgDt9IPMKpjQN3AISZMCZSKIfyw4AoIaWwcIbRwAlEwjyIJlq30LmClC4OdXYVFelzMv1FT6Wzb2F+cRMIvIxLTOD6zyeIp9i2oZslMjiA9R/Qob86yG+n/HOP1yGFBLrHLSBwgkq+Z/dGT2ZT4e0T84x819zMNh+QmcN/nkkhft1smzLmiPIKpZshtr3220oGzKQfd2dXinPYQ4gSnDjGP5/bHyLnuQNHjGc+y9wbn9rHp9gofz+7nQY5Yc4RgkqEC+EYT3xRCvt5zn370mp8PUT6gs6gKDF/X49krJVEmV4rgZ0Uu3ATdZ1M/vDeH85PGbd9h6F0DcV4JXBKz/rAgMBAAGjZjBkMB8GA1UdIwQYMBaAFC7YqoM2baZgDb8tH+/S+dJ6tAVLMBIGA1UdEwEB/wQIMAYBAf8CAQAwDgYDVR0PAQH/BAQDAgEGMB0GA1UdDgQWBBQu2KqDNm2mYA2/LR/v0vnSerQFSzANBgkqhkiG9w0BAQsFAAOCAgEADwFcaN3iGALRKGJYRGI03NFaHW1Yaf2pgU2843TFmjF1igZwqOHcG/v8yzvaalx9xKlUn34uzkaH2K7MJc+W1vCVXJ201Lpq1h1k/Fy1JN7/9oV769t5WJ4X9Xda4kKXerdpDFmnY2+wgWR0dGkDM7JuBLkikmLuP0D4b8AVrKkantjYzMCMZMxmlcc89kNln3G+3GPmo8zs3Kdpq3e8PbxAr5TPF40F+KxD1UlgzRtgGQGqjAiUwYRp9VOFhCENT/uUZJO7NMbGkF1/TK9VOPsWP/c+R1k03t6XUy2Mip7UXQ912qCjr/pazrhpNaA9FotpsiKb8jO+IrUMNVCJvaIBF1bOk+o3h/Dyzp2/Q5gd0CqwGeFhQWFTm1gQyg2/5BEVK56K2m2zB4ogAqlRGyXWZ4d2zPHFGP8yAMIyvuezh2f+JyisZlVBZE82S+MVSbiJBTpnz0hrsH7+BJK0t6uOrinimchw/PoN66r6aGcdhiqNtmjRbCJcRhfdkOp4s+SBw9LyPgccrx/b1DypmvfjKKpaTMUD5F0l+70O+WSnVz6c5Zu0LQZ/LtpvDnfaDTLJZxmSb5VxYXwn8E8RatbmhlDROWtJwwLi44xBVooWxlys3Azh/wi+/cJOxh1LIJGf16V8/cjF85u/MwlQKyHiMF+AfJlAnbMHJEmty/A=";
+    private const string BundledCaSha256 = "236EE1ACE3CED3F5C66EC8BC83D4BF5F7F9110CFC6B83CA811F218C421CB0276";
+
+    /// <summary>
+    /// Offers to add the bundled CA to the current user's Root store. Automatic calls (manual
+    /// false) stay silent and prompt at most once per fingerprint, while manual calls always report
+    /// the outcome or prompt again.
+    /// </summary>
+    internal static void EnsureTrusted(bool manual = false)
+    {
+        // An empty constant means the build carries no CA. Automatic calls then do nothing, and
+        // only a manual call tells the user.
+        if (BundledCaBase64.Length == 0)
+        {
+            if (manual) MessageBox.Show("This build does not include an internal CA certificate.", "Zaltazo Mellevia");
+            return;
+        }
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(BundledCaBase64));
+            var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(certificate.RawData));
+            // The certificate must hash to the pinned fingerprint, carry no private key, be within
+            // its validity window in UTC, and be marked as a CA by basic constraints. Any failure
+            // is raised and then reported by the catch below.
+            if (fingerprint != BundledCaSha256 || certificate.HasPrivateKey || certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow || certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow || !certificate.Extensions.OfType<X509BasicConstraintsExtension>().Any(e => e.CertificateAuthority))
+                throw new InvalidOperationException("The bundled CA certificate is invalid or expired.");
+
+            // CurrentUser is used so that no administrator rights are needed. Only this Windows
+            // account's trust changes.
+            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            // Presence is checked by comparing exact DER bytes, so a different certificate with
+            // the same subject still counts as absent.
+            if (store.Certificates.Cast<X509Certificate2>().Any(c => c.RawData.AsSpan().SequenceEqual(certificate.RawData)))
+            {
+                if (manual) MessageBox.Show("The bundled server CA is already trusted for this Windows account.", "Zaltazo Mellevia");
+                return;
+            }
+
+            Directory.CreateDirectory(DesktopInstaller.Root);
+            // The marker name includes the fingerprint, so a rebuilt CA with a new fingerprint is
+            // offered again even if an older one was declined.
+            var offerPath = Path.Combine(DesktopInstaller.Root, "ca-offered-" + fingerprint + ".txt");
+            // A marker in either state stops further automatic prompts. A manual call ignores it.
+            if (!manual && File.Exists(offerPath)) return;
+            // The default button is No, so pressing Enter leaves trust unchanged. Any answer other
+            // than Yes counts as a decline.
+            if (MessageBox.Show($"Install this server's internal CA for your Windows account?\n\nServer: https://203.0.113.16\nIssuer: {certificate.GetNameInfo(X509NameType.SimpleName, false)}\n\nSHA-256 fingerprint:\n{fingerprint}\n\nTrust this CA only if you recognise your organisation and server. This allows certificates issued by this CA to be trusted by Windows, browsers and this app. No administrator access is needed.\n\nChoose No to leave certificate trust unchanged.", "Trust server certificate · Zaltazo Mellevia", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            {
+                File.WriteAllText(offerPath, "Declined");
+                return;
+            }
+
+            store.Add(certificate);
+            // The marker is written only after Add returns. If Add throws, no marker exists and
+            // the next automatic run offers again.
+            File.WriteAllText(offerPath, "Accepted");
+        }
+        catch (Exception ex)
+        {
+            // Load, store and file errors all end up here and are shown even on automatic runs.
+            MessageBox.Show("The server CA was not installed: " + ex.Message + "\nYou can retry from Application → Trust server certificate.", "Zaltazo Mellevia", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+}
+}
