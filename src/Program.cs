@@ -12,6 +12,5 @@ internal static class ApplicationConfiguration
         // created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

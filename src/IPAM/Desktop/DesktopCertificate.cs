@@ -22,19 +22,19 @@ internal static class DesktopCertificate
     {
         // An empty constant means the build carries no CA. Automatic calls then do nothing, and
         // only a manual call tells the user.
-        if (BundledCaBase64.Length == 0)
+        if (BundledCertificate.Base64.Length == 0)
         {
             if (manual) MessageBox.Show("This build does not include an internal CA certificate.", "Zaltazo Mellevia");
             return;
         }
         try
         {
-            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(BundledCaBase64));
+            using var certificate = new X509Certificate2(Convert.FromBase64String(BundledCertificate.Base64));
             var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(certificate.RawData));
             // The certificate must hash to the pinned fingerprint, carry no private key, be within
             // its validity window in UTC, and be marked as a CA by basic constraints. Any failure
             // is raised and then reported by the catch below.
-            if (fingerprint != BundledCaSha256 || certificate.HasPrivateKey || certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow || certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow || !certificate.Extensions.OfType<X509BasicConstraintsExtension>().Any(e => e.CertificateAuthority))
+            if (fingerprint != BundledCertificate.Sha256 || certificate.HasPrivateKey || certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow || certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow || !certificate.Extensions.OfType<X509BasicConstraintsExtension>().Any(e => e.CertificateAuthority))
                 throw new InvalidOperationException("The bundled CA certificate is invalid or expired.");
 
             // CurrentUser is used so that no administrator rights are needed. Only this Windows

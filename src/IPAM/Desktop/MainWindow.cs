@@ -183,7 +183,7 @@ internal sealed class MainWindow : Form
     {
         Directory.CreateDirectory(root);
         var serverFile = Path.Combine(root, "server.txt");
-        var value = File.Exists(serverFile) ? File.ReadAllText(serverFile).Trim() : "https://203.0.113.16";
+        var value = File.Exists(serverFile) ? File.ReadAllText(serverFile).Trim() : Defaults.Url;
         string? entered = null, enteredPassword = null;
         var originalAccount = server?.AbsoluteUri;
         if (force || !Uri.TryCreate(value, UriKind.Absolute, out _))

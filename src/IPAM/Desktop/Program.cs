@@ -12,8 +12,8 @@ static class Program
             if(args.Length==3&&args[0]=="--apply-update"){DesktopInstaller.ApplyUpdate(int.Parse(args[1]),args[2]);return;}
             if(args.Length==2&&args[0]=="--restart"){try{using var old=Process.GetProcessById(int.Parse(args[1]));if(!old.WaitForExit(60000))throw new InvalidOperationException("The previous application did not close.");}catch(ArgumentException){}}
             phase="Opening the current-user application lock";
-            // One lock per Windows user, keyed by SID in the session-local namespace.
-            using var mutex=new Mutex(false,@"Local\IPAM.Desktop."+WindowsIdentity.GetCurrent().User!.Value);
+            // One lock per user, keyed by user name in the session-local namespace.
+            using var mutex=new Mutex(false,@"Local\IPAM.Desktop."+Environment.UserName);
             if(!mutex.WaitOne(0)){MessageBox.Show("IPAM Desktop is already running. Open its notification-area icon or exit it before installing another copy.","Zaltazo Mellevia");return;}
             // locked ensures a single release; it is released early before launching the installed
             // copy so that copy can take the lock.
