@@ -123,19 +123,9 @@ namespace Microsoft.Web.WebView2.Core
         internal void Reload() { if (Address != null) _ = Load(Address, HttpMethod.Get, null, null, null, false); }
         internal void GoBack() { if (history.Count > 0) _ = Load(history.Pop(), HttpMethod.Get, null, null, null, false); }
 
-        /// <summary>Runs the script on the current page and returns its result as JSON.</summary>
-        public Task<string> ExecuteScriptAsync(string script)
-        {
-            var result = document?.ExecuteScript(script);
-            return Task.FromResult(result switch
-            {
-                null => "null",
-                string text => HttpUtility.JavaScriptStringEncode(text, true),
-                bool flag => flag ? "true" : "false",
-                IConvertible number => number.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                _ => "{}"
-            });
-        }
+        /// <summary>Runs the script in the current page's global scope and returns its result as JSON ("null" for undefined).</summary>
+        public Task<string> ExecuteScriptAsync(string script) =>
+            Task.FromResult(document?.ExecuteScript("(function () { const result = (0, eval)(" + HttpUtility.JavaScriptStringEncode(script, true) + "); return result === undefined ? 'null' : JSON.stringify(result); })()") as string ?? "null");
 
         /// <summary>
         /// One navigation: NavigationStarting for the target and for each redirect, then for each
@@ -147,7 +137,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 if (!Starting(target)) { Completed(false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
                 using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = CookieManager.Cookies }) { Timeout = TimeSpan.FromSeconds(30) };
-                while (true)
+                for (var redirects = 0; redirects <= 20; redirects++)
                 {
                     var request = new CoreWebView2WebResourceRequest { Uri = target.AbsoluteUri, Method = method.Method };
                     request.Headers.SetHeader("User-Agent", Settings.UserAgent);
@@ -174,8 +164,9 @@ namespace Microsoft.Web.WebView2.Core
                     Completed(response.IsSuccessStatusCode, CoreWebView2WebErrorStatus.Unknown);
                     return;
                 }
+                Completed(false, CoreWebView2WebErrorStatus.Unknown);
             }
-            catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException || error is WebException)
+            catch (Exception error)
             {
                 Completed(false, Status(error));
             }
@@ -230,7 +221,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 var target = new Uri(request.Target.Href);
                 byte[] body = null;
-                if (request.Body != null) { using var copy = new MemoryStream(); request.Body.CopyTo(copy); body = copy.ToArray(); }
+                if (request.Method == AngleSharp.Io.HttpMethod.Post && request.Body != null) { using var copy = new MemoryStream(); request.Body.CopyTo(copy); body = copy.ToArray(); }
                 view.ui.Post(_ =>
                 {
                     if ((request.Source as IElement)?.GetAttribute("target") == "_blank")
@@ -238,7 +229,7 @@ namespace Microsoft.Web.WebView2.Core
                         view.NewWindowRequested?.Invoke(view, new CoreWebView2NewWindowRequestedEventArgs { Uri = target.AbsoluteUri });
                         return;
                     }
-                    _ = view.Load(target, request.Method == AngleSharp.Io.HttpMethod.Post ? HttpMethod.Post : HttpMethod.Get, body, request.MimeType, request.Referer, true);
+                    _ = view.Load(target, request.Method == AngleSharp.Io.HttpMethod.Post ? HttpMethod.Post : HttpMethod.Get, body, request.MimeType, view.Address?.AbsoluteUri, true);
                 }, null);
                 return Task.FromResult(view.document);
             }

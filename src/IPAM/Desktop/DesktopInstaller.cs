@@ -48,7 +48,7 @@ static class DesktopInstaller
         if(!source.StartsWith(stageRoot,StringComparison.OrdinalIgnoreCase)||!Regex.IsMatch(expectedHash,"^[a-f0-9]{64}$")||Hash(source)!=expectedHash)throw new InvalidOperationException("Update location or checksum is invalid.");
         // Waits up to 60 seconds so Target can be overwritten; ArgumentException means the old
         // process has already exited.
-        try{using var old=Process.GetProcessById(oldPid);if(!old.WaitForExit(60000))throw new InvalidOperationException("The previous application did not close. Update cancelled.");}catch(ArgumentException){}
+        try{using var old=Process.GetProcessById(oldPid);if(!SpinWait.SpinUntil(()=>old.HasExited,60000))throw new InvalidOperationException("The previous application did not close. Update cancelled.");}catch(ArgumentException){}
         Install();Process.Start(new ProcessStartInfo(Target){UseShellExecute=true});
     }
     internal static void Uninstall()

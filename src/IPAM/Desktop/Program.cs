@@ -10,7 +10,7 @@ static class Program
         {
             // Runs before taking the lock, because the exiting instance may still hold it.
             if(args.Length==3&&args[0]=="--apply-update"){DesktopInstaller.ApplyUpdate(int.Parse(args[1]),args[2]);return;}
-            if(args.Length==2&&args[0]=="--restart"){try{using var old=Process.GetProcessById(int.Parse(args[1]));if(!old.WaitForExit(60000))throw new InvalidOperationException("The previous application did not close.");}catch(ArgumentException){}}
+            if(args.Length==2&&args[0]=="--restart"){try{using var old=Process.GetProcessById(int.Parse(args[1]));if(!SpinWait.SpinUntil(()=>old.HasExited,60000))throw new InvalidOperationException("The previous application did not close.");}catch(ArgumentException){}}
             phase="Opening the current-user application lock";
             // One lock per user, keyed by user name in the session-local namespace.
             using var mutex=new Mutex(false,@"Local\IPAM.Desktop."+Environment.UserName);
