@@ -31,10 +31,13 @@ static class Ui
         return ready.Task.Result;
     }
 
+    /// <summary>The texts of the message boxes that the running body has opened.</summary>
+    internal static List<string> Messages = new();
+
     /// <summary>Runs body on the UI thread and returns the texts of the message boxes it opened.</summary>
     internal static List<string> Run(Func<Task> body, DialogResult answer = DialogResult.OK)
     {
-        var messages = new List<string>();
+        var messages = Messages = new List<string>();
         var done = new TaskCompletionSource<bool>();
         context.Post(async _ =>
         {

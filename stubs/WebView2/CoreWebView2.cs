@@ -97,6 +97,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly IBrowsingContext browser;
         readonly Stack<Uri> history = new Stack<Uri>();
         bool filtered;
+        int navigation;
         IDocument document;
 
         internal CoreWebView2(WinForms.WebView2 control)
@@ -129,10 +130,12 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>
         /// One navigation: NavigationStarting for the target and for each redirect, then for each
-        /// request WebResourceRequested, the request itself, and NavigationCompleted.
+        /// request WebResourceRequested, the request itself, and NavigationCompleted. A newer
+        /// navigation supersedes it.
         /// </summary>
         async Task Load(Uri target, HttpMethod method, byte[] body, string contentType, string referer, bool remember)
         {
+            var id = ++navigation;
             try
             {
                 if (!Starting(target)) { Completed(false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
@@ -147,6 +150,7 @@ namespace Microsoft.Web.WebView2.Core
                     if (body != null) message.Content = new ByteArrayContent(body) { Headers = { { "Content-Type", contentType } } };
                     foreach (var header in request.Headers.Values) message.Headers.TryAddWithoutValidation(header.Key, header.Value);
                     using var response = await http.SendAsync(message);
+                    if (id != navigation) return;
                     var status = (int)response.StatusCode;
                     if (status >= 300 && status < 400 && response.Headers.Location != null)
                     {
@@ -157,7 +161,9 @@ namespace Microsoft.Web.WebView2.Core
                     }
                     var headers = response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => string.Join(", ", h.Value), StringComparer.OrdinalIgnoreCase);
                     var page = new DefaultResponse { Address = new Url(target.AbsoluteUri), StatusCode = response.StatusCode, Headers = headers, Content = new MemoryStream(await response.Content.ReadAsByteArrayAsync()) };
-                    document = await browser.OpenAsync(page, CancellationToken.None);
+                    var loaded = await browser.OpenAsync(page, CancellationToken.None);
+                    if (id != navigation) return;
+                    document = loaded;
                     if (remember && Address != null) history.Push(Address);
                     Address = target;
                     control.Invalidate();
