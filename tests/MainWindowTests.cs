@@ -120,6 +120,20 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void ClosingTheWindowHidesItToTheTray()
+    {
+        SignedInProfile();
+        Ui.Run(async () =>
+        {
+            var (window, _) = await Open("/dashboard");
+            window.Close();
+            Assert.Equal((false, false), (window.Visible, window.IsDisposed));
+            Exit(window);
+            Assert.True(window.IsDisposed);
+        });
+    }
+
+    [Fact]
     public void FullScreenHidesTheToolbarAndTogglesBack()
     {
         SignedInProfile();

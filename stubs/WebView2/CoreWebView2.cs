@@ -174,7 +174,13 @@ namespace Microsoft.Web.WebView2.Core
             }
             catch (Exception error)
             {
-                Completed(false, Status(error));
+                if (id != navigation) return;
+                var status = Status(error);
+                // As in WebView2, the failed address becomes the source, showing an error page.
+                document = await browser.OpenAsync(page => page.Content("<title>" + target.Host + "</title><body>This page can't be reached (" + status + ").</body>").Address(target.AbsoluteUri), CancellationToken.None);
+                Address = target;
+                control.Invalidate();
+                Completed(false, status);
             }
         }
 
