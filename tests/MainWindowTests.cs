@@ -3,37 +3,36 @@ using Microsoft.Web.WebView2.WinForms;
 
 public class MainWindowTests
 {
-    static async Task<(MainWindow Window, WebView2 Web)> Open(string page)
+    /// <summary>
+    /// Saves a login and password for the server stand-in, opens the main window, which signs in
+    /// by itself and lands on the dashboard, runs body and exits the window from its menu.
+    /// </summary>
+    static List<string> OnDashboard(Func<MainWindow, WebView2, Task> body, DialogResult answer = DialogResult.OK)
     {
-        var window = new MainWindow();
-        window.Show();
-        var web = window.Controls.OfType<WebView2>().Single();
-        await Ui.Until(() => web.Source?.AbsolutePath == page, "The window did not open " + page + " but " + web.Source);
-        return (window, web);
-    }
-
-    static void Exit(MainWindow window) => Ui.Item(window, "Application", "Exit application").PerformClick();
-
-    static DeviceProfile SignedInProfile()
-    {
-        var profile = new DeviceProfile { Login = "tester", Password = "secret", RequireLogin = true };
-        Ui.SaveProfile(profile);
-        return profile;
+        Ui.SaveProfile(new DeviceProfile { Login = "tester", Password = "secret", RequireLogin = true });
+        return Ui.Run(async () =>
+        {
+            var window = new MainWindow();
+            window.Show();
+            var web = window.Controls.OfType<WebView2>().Single();
+            await Ui.Until(() => web.Source?.AbsolutePath == "/dashboard", "The window did not open the dashboard but " + web.Source);
+            await body(window, web);
+            Ui.Item(window, "Application", "Exit application").PerformClick();
+            Assert.True(window.IsDisposed);
+        }, answer);
     }
 
     static string Text(WebView2 web) => web.CoreWebView2.ExecuteScriptAsync("document.body.textContent").Result;
 
+    static async Task Reach(WebView2 web, string page, string what) =>
+        await Ui.Until(() => web.Source?.AbsolutePath == page && !Text(web).Contains("Sign in"), what + " did not reach " + page);
+
     [Fact]
     public void AutoSignInTrustsThisComputerAndItsTokenOpensPages()
     {
-        var profile = SignedInProfile();
-        Ui.Run(async () =>
-        {
-            var (window, _) = await Open("/dashboard");
-            Exit(window);
-        });
+        OnDashboard(async (_, _) => { });
         using var http = new HttpClient();
-        using var trusted = new HttpRequestMessage(HttpMethod.Get, new Uri(Ui.Server, "/desktop-app/devices")) { Headers = { { "X-IPAM-Desktop-Token", profile.Id + "." + profile.Secret } } };
+        using var trusted = new HttpRequestMessage(HttpMethod.Get, new Uri(Ui.Server, "/desktop-app/devices")) { Headers = { { "X-IPAM-Desktop-Token", Ui.Profile.Id + "." + Ui.Profile.Secret } } };
         using var response = http.SendAsync(trusted).Result;
         Assert.Equal("/desktop-app/devices", response.RequestMessage.RequestUri.AbsolutePath);
         Assert.Contains(Environment.MachineName, response.Content.ReadAsStringAsync().Result);
@@ -41,47 +40,32 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void KeepThisComputerSignedInListsItAmongTrustedComputers()
+    public void KeepThisComputerSignedInListsItAmongTrustedComputers() => OnDashboard(async (window, web) =>
     {
-        SignedInProfile();
-        Ui.Run(async () =>
-        {
-            var (window, web) = await Open("/dashboard");
-            Ui.Item(window, "Connection & account", "Keep this computer signed in").PerformClick();
-            await Ui.Until(() => web.Source?.AbsolutePath == "/desktop-app/devices", "Trusted computers did not open.");
-            Assert.Contains(Environment.MachineName, Text(web));
-            Exit(window);
-        });
-    }
+        Ui.Item(window, "Connection & account", "Keep this computer signed in").PerformClick();
+        await Reach(web, "/desktop-app/devices", "Keep this computer signed in");
+        Assert.Contains(Environment.MachineName, Text(web));
+    });
 
     [Fact]
-    public void NavigateMenuReachesItsPagesAndGoesBack()
+    public void NavigateMenuReachesItsPagesAndGoesBack() => OnDashboard(async (window, web) =>
     {
-        SignedInProfile();
-        Ui.Run(async () =>
+        foreach (var (item, page) in new[] { ("Infrastructure Map", "/field-map"), ("Departments", "/departments"), ("Back", "/field-map"), ("Refresh", "/field-map"), ("Dashboard", "/dashboard") })
         {
-            var (window, web) = await Open("/dashboard");
-            foreach (var (item, page) in new[] { ("Infrastructure Map", "/field-map"), ("Departments", "/departments"), ("Back", "/field-map"), ("Refresh", "/field-map"), ("Dashboard", "/dashboard") })
-            {
-                Ui.Item(window, "Navigate", item).PerformClick();
-                await Ui.Until(() => web.Source?.AbsolutePath == page && !Text(web).Contains("Sign in"), item + " did not reach " + page);
-            }
-            Exit(window);
-        });
-    }
+            Ui.Item(window, "Navigate", item).PerformClick();
+            await Reach(web, page, item);
+        }
+    });
 
     [Fact]
     public void APageLogoutClearsTheSavedPasswordAndStaysSignedOut()
     {
-        SignedInProfile();
-        Ui.Run(async () =>
+        OnDashboard(async (_, web) =>
         {
-            var (window, web) = await Open("/dashboard");
             await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('form[action=\"/logout\"]').submit()");
             await Ui.Until(() => web.Source?.AbsolutePath == "/login", "The logout did not reach /login.");
             await Task.Delay(1000);
             Assert.Equal("/login", web.Source!.AbsolutePath);
-            Exit(window);
         });
         Assert.Equal(("tester", ""), (Ui.Profile.Login, Ui.Profile.Password));
     }
@@ -89,99 +73,68 @@ public class MainWindowTests
     [Fact]
     public void ForgetThisComputerMakesANewCredentialAndOpensSignIn()
     {
-        var profile = SignedInProfile();
-        var messages = Ui.Run(async () =>
+        var id = "";
+        var messages = OnDashboard(async (window, web) =>
         {
-            var (window, web) = await Open("/dashboard");
+            id = Ui.Profile.Id;
             Ui.Item(window, "Connection & account", "Forget this computer").PerformClick();
             await Ui.Until(() => web.Source?.AbsolutePath == "/login", "Sign-in did not open.");
-            Exit(window);
         }, DialogResult.Yes);
         Assert.Single(messages);
-        Assert.NotEqual(profile.Id, Ui.Profile.Id);
+        Assert.NotEqual(id, Ui.Profile.Id);
         Assert.Equal("", Ui.Profile.Login);
     }
 
     [Fact]
-    public void ALanguageChoiceChangesThePageLanguage()
+    public void ALanguageChoiceChangesThePageLanguage() => OnDashboard(async (window, web) =>
     {
-        Ui.SaveProfile(new DeviceProfile { Login = "tester", Password = "secret", RequireLogin = true });
-        Ui.Run(async () =>
-        {
-            var (window, web) = await Open("/dashboard");
-            var languages = Ui.Menu(window, "Language / اللغة");
-            languages.ShowDropDown();
-            await Ui.Until(() => languages.DropDownItems.Cast<ToolStripMenuItem>().Any(item => item.Checked), "No language was checked.");
-            Assert.Equal("English", languages.DropDownItems.Cast<ToolStripMenuItem>().Single(item => item.Checked).Text);
-            languages.DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "العربية").PerformClick();
-            await Ui.Until(() => web.CoreWebView2.ExecuteScriptAsync("document.documentElement.lang").Result == "\"ar\"", "The page did not switch to Arabic.");
-            Exit(window);
-        });
-    }
+        var languages = Ui.Menu(window, "Language / اللغة");
+        languages.ShowDropDown();
+        await Ui.Until(() => languages.DropDownItems.Cast<ToolStripMenuItem>().Any(item => item.Checked), "No language was checked.");
+        Assert.Equal("English", languages.DropDownItems.Cast<ToolStripMenuItem>().Single(item => item.Checked).Text);
+        languages.DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "العربية").PerformClick();
+        await Ui.Until(() => web.CoreWebView2.ExecuteScriptAsync("document.documentElement.lang").Result == "\"ar\"", "The page did not switch to Arabic.");
+    });
 
     [Fact]
-    public void ClosingTheWindowHidesItToTheTray()
+    public void ClosingTheWindowHidesItToTheTray() => OnDashboard(async (window, _) =>
     {
-        SignedInProfile();
-        Ui.Run(async () =>
-        {
-            var (window, _) = await Open("/dashboard");
-            window.Close();
-            Assert.Equal((false, false), (window.Visible, window.IsDisposed));
-            Exit(window);
-            Assert.True(window.IsDisposed);
-        });
-    }
+        window.Close();
+        Assert.Equal((false, false), (window.Visible, window.IsDisposed));
+    });
 
     [Fact]
-    public void FullScreenHidesTheToolbarAndTogglesBack()
+    public void FullScreenHidesTheToolbarAndTogglesBack() => OnDashboard(async (window, _) =>
     {
-        SignedInProfile();
-        Ui.Run(async () =>
-        {
-            var (window, _) = await Open("/dashboard");
-            var toolbar = window.Controls.OfType<ToolStrip>().Single();
-            Ui.Item(window, "View", "Full screen").PerformClick();
-            Assert.Equal((FormBorderStyle.None, false), (window.FormBorderStyle, toolbar.Visible));
-            Ui.Item(window, "View", "Full screen").PerformClick();
-            Assert.Equal((FormBorderStyle.Sizable, true), (window.FormBorderStyle, toolbar.Visible));
-            Exit(window);
-        });
-    }
+        var toolbar = window.Controls.OfType<ToolStrip>().Single();
+        Ui.Item(window, "View", "Full screen").PerformClick();
+        Assert.Equal((FormBorderStyle.None, false), (window.FormBorderStyle, toolbar.Visible));
+        Ui.Item(window, "View", "Full screen").PerformClick();
+        Assert.Equal((FormBorderStyle.Sizable, true), (window.FormBorderStyle, toolbar.Visible));
+    });
 
     [Fact]
-    public void StartWithWindowsWritesAndRemovesTheRunValue()
+    public void StartWithWindowsWritesAndRemovesTheRunValue() => OnDashboard(async (window, _) =>
     {
-        SignedInProfile();
-        Ui.Run(async () =>
-        {
-            var (window, _) = await Open("/dashboard");
-            var item = Ui.Item(window, "Application", "Start with Windows");
-            item.PerformClick();
-            Assert.Equal("\"" + Application.ExecutablePath + "\"", Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run", "IPAM.Desktop", null));
-            item.PerformClick();
-            Assert.Null(Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run", "IPAM.Desktop", null));
-            Exit(window);
-        });
-    }
+        const string run = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run";
+        var item = Ui.Item(window, "Application", "Start with Windows");
+        item.PerformClick();
+        Assert.Equal("\"" + Application.ExecutablePath + "\"", Microsoft.Win32.Registry.GetValue(run, "IPAM.Desktop", null));
+        item.PerformClick();
+        Assert.Null(Microsoft.Win32.Registry.GetValue(run, "IPAM.Desktop", null));
+    });
 
     [Fact]
     public void TheServerLogoBecomesTheWindowIcon()
     {
-        SignedInProfile();
         using (var logo = new Bitmap(32, 16))
         {
             using (var graphics = Graphics.FromImage(logo)) graphics.Clear(Color.Red);
             logo.Save(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "logo.png"), System.Drawing.Imaging.ImageFormat.Png);
         }
-        Ui.Run(async () =>
+        OnDashboard(async (window, _) =>
         {
-            var window = new MainWindow();
-            var bundled = window.Icon;
-            window.Show();
-            await Ui.Until(() => window.Icon != bundled, "The logo did not become the icon.");
-            Assert.Equal(Color.Red.ToArgb(), window.Icon.ToBitmap().GetPixel(32, 32).ToArgb());
-            Exit(window);
+            await Ui.Until(() => window.Icon.ToBitmap().GetPixel(32, 32).ToArgb() == Color.Red.ToArgb(), "The logo did not become the icon.");
         });
     }
 }
