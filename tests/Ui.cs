@@ -71,7 +71,9 @@ static class Ui
     internal static ToolStripDropDownButton Menu(Form window, string menu) =>
         window.Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripDropDownButton>().Single(entry => entry.Text == menu);
 
-    static string CredentialPath => Path.Combine(DesktopInstaller.Root, string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Server.AbsoluteUri)).Select(b => b.ToString("x2"))), "credential.bin");
+    internal static string Sha256(byte[] data) => string.Concat(SHA256.Create().ComputeHash(data).Select(b => b.ToString("x2")));
+
+    static string CredentialPath => Path.Combine(DesktopInstaller.Root, Sha256(Encoding.UTF8.GetBytes(Server.AbsoluteUri)), "credential.bin");
 
     internal static DeviceProfile Profile => JsonSerializer.Deserialize<DeviceProfile>(ProtectedData.Unprotect(File.ReadAllBytes(CredentialPath), null, DataProtectionScope.CurrentUser))!;
 

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using IPAM.Desktop;
@@ -44,8 +43,6 @@ public class UpdatesTests
         public void Dispose() => listener.Stop();
     }
 
-    static string Sha256(byte[] data) => string.Concat(SHA256.Create().ComputeHash(data).Select(b => b.ToString("x2")));
-
     static string Release(string version, string sha256, long size, string url = "") =>
         "{\"release\":{\"version\":\"" + version + "\",\"sha256\":\"" + sha256 + "\",\"size\":" + size + ",\"download_url\":\"" + (url.Length > 0 ? url : "/desktop-app/update/" + sha256) + "\"}}";
 
@@ -79,7 +76,7 @@ public class UpdatesTests
     {
         Assert.Equal("A new Windows app is available. Click Update app to download and restart.", Check(Ui.Server, (button, _) => Assert.Equal("Update app · " + DesktopInstaller.Version, button.Text)).Single());
         var current = File.ReadAllBytes(Application.ExecutablePath);
-        using var server = new ReleaseServer(Release("1.0.0", Sha256(current), current.Length), current);
+        using var server = new ReleaseServer(Release("1.0.0", Ui.Sha256(current), current.Length), current);
         Assert.Equal("The Windows app is up to date.", Check(server.Uri, (button, _) => Assert.Equal("App up to date", button.Text)).Single());
     }
 
@@ -104,10 +101,10 @@ public class UpdatesTests
     public void TheDownloadIsCheckedForSizeAndHash(int length, string message)
     {
         var published = Encoding.ASCII.GetBytes("0123456789");
-        using var server = new ReleaseServer(Release("1.2.0", Sha256(published), published.Length), Encoding.ASCII.GetBytes(new string('x', length)));
+        using var server = new ReleaseServer(Release("1.2.0", Ui.Sha256(published), published.Length), Encoding.ASCII.GetBytes(new string('x', length)));
         var messages = Check(server.Uri, (_, exited) => Assert.False(exited), true);
         Assert.Equal(message, messages.Last());
-        Assert.False(File.Exists(Path.Combine(DesktopInstaller.Root, "updates", Sha256(published), "IPAM.Desktop.exe")));
+        Assert.False(File.Exists(Path.Combine(DesktopInstaller.Root, "updates", Ui.Sha256(published), "IPAM.Desktop.exe")));
     }
 
     [Fact]
@@ -116,8 +113,8 @@ public class UpdatesTests
         var program = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
         new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = program }, "static class P { static void Main() { } }");
         var published = File.ReadAllBytes(program);
-        using var server = new ReleaseServer(Release("1.2.0", Sha256(published), published.Length), published);
+        using var server = new ReleaseServer(Release("1.2.0", Ui.Sha256(published), published.Length), published);
         Check(server.Uri, (_, exited) => Assert.True(exited), true);
-        Assert.Equal(Sha256(published), DesktopInstaller.Hash(Path.Combine(DesktopInstaller.Root, "updates", Sha256(published), "IPAM.Desktop.exe")));
+        Assert.Equal(Ui.Sha256(published), DesktopInstaller.Hash(Path.Combine(DesktopInstaller.Root, "updates", Ui.Sha256(published), "IPAM.Desktop.exe")));
     }
 }
