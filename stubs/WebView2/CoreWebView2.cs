@@ -23,9 +23,8 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null) =>
-            Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            Task.FromResult(new CoreWebView2Environment());
     }
 
     public class WebView2RuntimeNotFoundException : Exception { }
@@ -33,7 +32,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebResourceContext { All }
 
     [Flags]
-    public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, All = -1 }
+    public enum CoreWebView2WebResourceRequestSourceKinds { All = -1 }
 
     public enum CoreWebView2WebErrorStatus { Unknown, Timeout, ServerUnreachable, ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled }
 
@@ -232,8 +231,9 @@ namespace Microsoft.Web.WebView2.Core
             public Task<IDocument> NavigateAsync(DocumentRequest request, CancellationToken token)
             {
                 var target = new Uri(request.Target.Href);
+                var post = request.Method == AngleSharp.Io.HttpMethod.Post;
                 byte[] body = null;
-                if (request.Method == AngleSharp.Io.HttpMethod.Post && request.Body != null) { using var copy = new MemoryStream(); request.Body.CopyTo(copy); body = copy.ToArray(); }
+                if (post && request.Body != null) { using var copy = new MemoryStream(); request.Body.CopyTo(copy); body = copy.ToArray(); }
                 view.ui.Post(_ =>
                 {
                     if ((request.Source as IElement)?.GetAttribute("target") == "_blank")
@@ -241,7 +241,7 @@ namespace Microsoft.Web.WebView2.Core
                         view.NewWindowRequested?.Invoke(view, new CoreWebView2NewWindowRequestedEventArgs { Uri = target.AbsoluteUri });
                         return;
                     }
-                    _ = view.Load(target, request.Method == AngleSharp.Io.HttpMethod.Post ? HttpMethod.Post : HttpMethod.Get, body, request.MimeType, view.Address?.AbsoluteUri, true);
+                    _ = view.Load(target, post ? HttpMethod.Post : HttpMethod.Get, body, request.MimeType, view.Address?.AbsoluteUri, true);
                 }, null);
                 return Task.FromResult(view.document);
             }
