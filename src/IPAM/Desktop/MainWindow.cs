@@ -447,6 +447,7 @@ internal sealed class MainWindow : Form
         if (MessageBox.Show(this, "Forget this installation's credential? You must sign in and trust it again. You can revoke its old access in Trusted Computers.", Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         profile = new();
         SaveProfile();
+        web.CoreWebView2?.CookieManager.DeleteAllCookies();
         Go("/login");
     }
 
