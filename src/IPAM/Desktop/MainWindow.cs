@@ -99,8 +99,7 @@ internal sealed class MainWindow : Form
                 {
                     var code = item.GetProperty("code").GetString() ?? "";
                     if (!Regex.IsMatch(code, "^[a-z]{2,3}(?:_[A-Z]{2})?$")) continue;
-                    var selectedCode = code;
-                    DesktopChrome.Item(languages, item.GetProperty("name").GetString() ?? code, "\uE774", () => SelectLanguage(selectedCode)).Checked = current == JsonSerializer.Serialize(code);
+                    DesktopChrome.Item(languages, item.GetProperty("name").GetString() ?? code, "\uE774", () => SelectLanguage(code)).Checked = current == JsonSerializer.Serialize(code);
                 }
             }
             catch { /* Preserve the static menu if the server or login page is unavailable. */ }
