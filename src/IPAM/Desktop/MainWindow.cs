@@ -184,7 +184,7 @@ internal sealed class MainWindow : Form
         var serverFile = Path.Combine(root, "server.txt");
         var value = File.Exists(serverFile) ? File.ReadAllText(serverFile).Trim() : Defaults.Url;
         string? entered = null, enteredPassword = null;
-        var originalAccount = server?.AbsoluteUri;
+        var originalServer = server?.AbsoluteUri;
         if (force || !Uri.TryCreate(value, UriKind.Absolute, out _))
         {
             using var dialog = new Form { Text = "Configure IPAM connection", Width = 550, Height = 370, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false };
@@ -235,7 +235,7 @@ internal sealed class MainWindow : Form
         }
         if (entered is not null)
         {
-            var sameAccount = originalAccount == server.AbsoluteUri && entered == profile.Login;
+            var sameAccount = originalServer == server.AbsoluteUri && entered == profile.Login;
             if (entered.Length > 0 && (entered != profile.Login || enteredPassword!.Length > 0))
             {
                 var fresh = new DeviceProfile();
